@@ -237,12 +237,12 @@ public class MainWindowViewModel : ViewModelBase
                 if (serial.RecvQueueCount > 0)
                     await MessageBoxManager
                         .GetMessageBoxStandard("提示", "非当前协议", ButtonEnum.Ok, Icon.Error,
-                            WindowStartupLocation.CenterScreen)
+                            windowStartupLocation: WindowStartupLocation.CenterScreen)
                         .ShowAsync();
                 else
                     await MessageBoxManager
                         .GetMessageBoxStandard("提示", "读取数据失败，请检查连接和参数设置！", ButtonEnum.Ok, Icon.Error,
-                            WindowStartupLocation.CenterScreen)
+                            windowStartupLocation: WindowStartupLocation.CenterScreen)
                         .ShowAsync();
 
                 return;
@@ -266,7 +266,7 @@ public class MainWindowViewModel : ViewModelBase
             {
                 await MessageBoxManager
                     .GetMessageBoxStandard("提示", "非当前协议", ButtonEnum.Ok, Icon.Error,
-                        WindowStartupLocation.CenterScreen)
+                        windowStartupLocation: WindowStartupLocation.CenterScreen)
                     .ShowAsync();
                 return;
             }
@@ -281,14 +281,14 @@ public class MainWindowViewModel : ViewModelBase
 
             await MessageBoxManager
                 .GetMessageBoxStandard("提示", "读取数据完成！", ButtonEnum.Ok, Icon.None,
-                    WindowStartupLocation.CenterScreen)
+                    windowStartupLocation: WindowStartupLocation.CenterScreen)
                 .ShowAsync();
         }
         catch (Exception e)
         {
             await MessageBoxManager
                 .GetMessageBoxStandard("提示", e.Message, ButtonEnum.Ok, Icon.None,
-                    WindowStartupLocation.CenterScreen)
+                    windowStartupLocation: WindowStartupLocation.CenterScreen)
                 .ShowAsync();
         }
         finally
