@@ -92,15 +92,16 @@ internal static class Program
 
             if (request.Count == 0)
                 continue;
-            if (IsRequest(protocol, address, request.ToArray()))
+            var frame = request.ToArray();
+            if (IsRequest(protocol, address, frame))
             {
                 var reply = Reply(protocol, address, readings);
                 sp.Write(reply, 0, reply.Length);
-                Console.WriteLine("answered " + Convert.ToHexString(request.ToArray()));
+                Console.WriteLine("answered " + Convert.ToHexString(frame));
             }
             else
             {
-                Console.WriteLine("ignored " + Convert.ToHexString(request.ToArray()));
+                Console.WriteLine("ignored " + Convert.ToHexString(frame));
             }
 
             request.Clear();
@@ -131,11 +132,11 @@ internal static class Program
             v[0] = 0xCC;
             v[1] = address;
             v[2] = 0x30;
-            Put(v, 0x0c, ValtatiaSingle(stdFlow));
-            Put(v, 0x10, Bcd((long)millions, 2));
-            Put(v, 0x12, ValtatiaSingle(stdTotal - millions * 1000000));
-            Put(v, 0x16, ValtatiaSingle(temp));
-            Put(v, 0x1a, ValtatiaSingle(press));
+            ValtatiaSingle(stdFlow).CopyTo(v, 0x0c);
+            Bcd((long)millions, 2).CopyTo(v, 0x10);
+            ValtatiaSingle(stdTotal - millions * 1000000).CopyTo(v, 0x12);
+            ValtatiaSingle(temp).CopyTo(v, 0x16);
+            ValtatiaSingle(press).CopyTo(v, 0x1a);
             v[0x21] = Sum(v, 0x21);
             v[0x23] = 0xEE;
             return v;
@@ -207,11 +208,6 @@ internal static class Program
     private static byte[] Join(params byte[][] parts)
     {
         return parts.SelectMany(p => p).ToArray();
-    }
-
-    private static void Put(byte[] frame, int offset, byte[] value)
-    {
-        value.CopyTo(frame, offset);
     }
 
     private static byte Sum(byte[] frame, int length)
