@@ -1,7 +1,8 @@
 /*
  * The serial path of a read, over a socat pseudo-terminal pair whose other end the test answers
- * as the meter: a full reply is sent, received and decoded, while no reply or a short one makes
- * Send fail with the queue empty or holding the short reply.
+ * as the meter: a full reply is sent, received and decoded, a late reply to the last retry still
+ * arrives, while no reply or a short one makes Send fail with the queue empty or holding the short
+ * reply.
  */
 using System;
 using System.Diagnostics;
@@ -65,6 +66,32 @@ public class SerialHelperTests
 
         Assert.False(ret);
         Assert.Equal(replyLength, serial.RecvQueueCount);
+    }
+
+    [Fact]
+    public async Task Send_KeepsThePortOpenThroughTheRetries_SoALateReplyToTheLastIsReceived()
+    {
+        using var pair = new PtyPair();
+        using var meter = pair.OpenMeterEnd();
+        var reply = Convert.FromHexString(ProtocolTests.ModbusA2Reply);
+        var serial = new SerialHelper { PortName = pair.ProgramEnd };
+        var cmdData = new byte[] { 0x02, 0x03, 0x00, 0x01, 0x00, 0x0C, 0x14, 0x3C };
+
+        // The meter answers only the third request, 0.9 s late. Sending 1 s after the idle timer
+        // started puts its third tick 3.5 s into the send, after the third request went out.
+        var answer = Task.Run(() =>
+        {
+            ReadRequest(meter, cmdData.Length * 3);
+            Thread.Sleep(900);
+            meter.Write(reply, 0, reply.Length);
+        });
+        await Task.Delay(1000);
+        var ret = await serial.SendAsync(cmdData, 0, cmdData.Length, reply.Length);
+        serial.Close();
+        await answer;
+
+        Assert.True(ret);
+        Assert.Equal(reply, serial.GetRecvMsg(0));
     }
 
     private static byte[] ReadRequest(SerialPort meter, int length)

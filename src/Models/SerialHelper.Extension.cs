@@ -56,7 +56,7 @@ static class BytesExtension
     public static double ConvertToBcdValtatiaSingle(this byte[] data, int offset)
     {
         // The two BCD bytes count millions: 00 05 followed by a float of 12.5 gives 5000012.5.
-        return ConvertToBcd(data, offset, 2) * 1000000 + ConvertToValtatiaSingle(data, offset + 2);
+        return ConvertToBcd(data, offset, 2) * 1000000.0 + ConvertToValtatiaSingle(data, offset + 2);
     }
 
     public static byte[] CalculateCrc(this byte[] data, int offset, int length)

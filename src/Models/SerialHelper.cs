@@ -188,6 +188,11 @@ internal class SerialHelper
         EmptyQueue();
         for (var i = 0; i < reCount; i++)
         {
+            // Each attempt counts as sending, so the idle timer cannot close the port mid-retry.
+            lock (this)
+            {
+                _closeCount = 0;
+            }
             _sp.Write(data, offset, length);
             var ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
             var now = Convert.ToInt64(ts.TotalMilliseconds);
