@@ -17,6 +17,11 @@ namespace RealProtocolSelector.Tests;
 
 public class SerialHelperTests
 {
+    /// <summary>
+    /// Modbus A2's request to address 2, as GenerateCommand builds it.
+    /// </summary>
+    private static readonly byte[] ModbusA2Request = { 0x02, 0x03, 0x00, 0x01, 0x00, 0x0C, 0x14, 0x3C };
+
     [Fact]
     public async Task Read_SendsTheRequestAndDecodesTheMetersReply()
     {
@@ -53,7 +58,7 @@ public class SerialHelperTests
         using var meter = pair.OpenMeterEnd();
         var reply = Convert.FromHexString(ProtocolTests.ModbusA2Reply);
         var serial = new SerialHelper { PortName = pair.ProgramEnd };
-        var cmdData = new byte[] { 0x02, 0x03, 0x00, 0x01, 0x00, 0x0C, 0x14, 0x3C };
+        var cmdData = ModbusA2Request;
 
         var answer = Task.Run(() =>
         {
@@ -75,7 +80,7 @@ public class SerialHelperTests
         using var meter = pair.OpenMeterEnd();
         var reply = Convert.FromHexString(ProtocolTests.ModbusA2Reply);
         var serial = new SerialHelper { PortName = pair.ProgramEnd };
-        var cmdData = new byte[] { 0x02, 0x03, 0x00, 0x01, 0x00, 0x0C, 0x14, 0x3C };
+        var cmdData = ModbusA2Request;
 
         // The meter answers only the third request, 0.9 s late. Sending 1 s after the idle timer
         // started puts its third tick 3.5 s into the send, after the third request went out.
