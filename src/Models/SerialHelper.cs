@@ -61,11 +61,10 @@ internal class SerialHelper
         // kept open whatever the count.
         if (!_sp.IsOpen || State == SerialState.Reading || State == SerialState.Operating)
             return;
-        var count = _reCount;
         lock (this)
         {
             _closeCount++;
-            if (_closeCount >= count)
+            if (_closeCount >= _reCount)
             {
                 Close();
             }
@@ -180,13 +179,11 @@ internal class SerialHelper
             Open();
         }
 
-        var reCount = _reCount;
-        var reTime = _reTime;
         var received = false;
         // Stale bytes are dropped so that only replies to this request are counted.
         _sp.DiscardInBuffer();
         EmptyQueue();
-        for (var i = 0; i < reCount; i++)
+        for (var i = 0; i < _reCount; i++)
         {
             // Each attempt counts as sending, so the idle timer cannot close the port mid-retry.
             lock (this)
@@ -194,15 +191,15 @@ internal class SerialHelper
                 _closeCount = 0;
             }
             _sp.Write(data, offset, length);
-            var ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            var ts = DateTime.UtcNow - DateTime.UnixEpoch;
             var now = Convert.ToInt64(ts.TotalMilliseconds);
-            // This starts at zero, so each attempt waits up to reTime polling every 100 ms.
-            var countdown = Convert.ToInt64(ts.TotalMilliseconds) - now;
-            while (countdown < reTime)
+            // This starts at zero, so each attempt waits up to _reTime polling every 100 ms.
+            var elapsed = Convert.ToInt64(ts.TotalMilliseconds) - now;
+            while (elapsed < _reTime)
             {
                 Thread.Sleep(100);
-                ts = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                countdown = Convert.ToInt64(ts.TotalMilliseconds) - now;
+                ts = DateTime.UtcNow - DateTime.UnixEpoch;
+                elapsed = Convert.ToInt64(ts.TotalMilliseconds) - now;
 
                 // With no expected length, the first byte received ends the wait.
                 if (receiveLength == 0)
