@@ -44,11 +44,10 @@ public abstract class RS485Pro
             from t in Assembly.GetExecutingAssembly().GetTypes()
             where t.IsClass && t.IsSubclassOf(typeof(RS485Pro))
             select t;
-        var arr = types.ToArray();
-        for (var i = 0; i < arr.Length; ++i)
+        foreach (var t in types)
         {
-            if (arr[i].GetCustomAttribute<DescriptionAttribute>()?.Description == protocolName)
-                return (RS485Pro)Activator.CreateInstance(arr[i])!;
+            if (t.GetCustomAttribute<DescriptionAttribute>()?.Description == protocolName)
+                return (RS485Pro)Activator.CreateInstance(t)!;
         }
 
         return null;
@@ -119,7 +118,7 @@ public class ModbusA1 : RS485Pro
             },
             {
                 "温度",
-                ((((data[17] == 0x80) ? -1 : 1)) * data.ConvertToBcd(18, 3) / 100.0).ToString()
+                ((data[17] == 0x80 ? -1 : 1) * data.ConvertToBcd(18, 3) / 100.0).ToString()
             },
             {
                 "压力",
@@ -186,18 +185,18 @@ public class ModbusA3 : RS485Pro
         {
             {
                 "标况总量",
-                (data.ConvertToDouble(3)).ToString("f0")
+                data.ConvertToDouble(3).ToString("f0")
             },
             {
                 "标况流量",
-                (data.ConvertToSingle(0x0b)).ToString("f2")
+                data.ConvertToSingle(0x0b).ToString("f2")
             },
             { "工况流量", data.ConvertToSingle(0x0f).ToString("f2") },
             { "温度", data.ConvertToSingle(0x13).ToString("f1") },
             { "压力", data.ConvertToSingle(0x17).ToString("f2") },
             {
                 "工况总量",
-                (data.ConvertToDouble(0x1b)).ToString("f0")
+                data.ConvertToDouble(0x1b).ToString("f0")
             },
         };
     }
@@ -228,7 +227,7 @@ public class ModbusA4 : RS485Pro
         {
             {
                 "标况总量",
-                (data.ConvertToDouble(3)).ToString("f0")
+                data.ConvertToDouble(3).ToString("f0")
             },
             { "标况流量", data.ConvertToSingle(0x0b).ToString("f2") },
             { "工况流量", data.ConvertToSingle(0x0f).ToString("f2") },
@@ -263,15 +262,15 @@ public class ModbusA5 : RS485Pro
         {
             {
                 "标况总量",
-                (data.ConvertToDouble(0x09)).ToString("f0")
+                data.ConvertToDouble(0x09).ToString("f0")
             },
             {
                 "工况总量",
-                (data.ConvertToDouble(0x11)).ToString("f0")
+                data.ConvertToDouble(0x11).ToString("f0")
             },
             {
                 "标况流量",
-                (data.ConvertToSingle(0x19)).ToString("f2")
+                data.ConvertToSingle(0x19).ToString("f2")
             },
             { "工况流量", data.ConvertToSingle(0x1d).ToString("f2") },
             { "温度", data.ConvertToSingle(0x21).ToString("f1") },
@@ -304,11 +303,11 @@ public class ModbusA6 : RS485Pro
         {
             {
                 "标况总量",
-                (data.ConvertToDouble(11)).ToString("f0")
+                data.ConvertToDouble(11).ToString("f0")
             },
             {
                 "标况流量",
-                (data.ConvertToSingle(19)).ToString("f2")
+                data.ConvertToSingle(19).ToString("f2")
             },
             { "工况流量", data.ConvertToSingle(23).ToString("f2") },
             { "温度", data.ConvertToSingle(27).ToString("f1") },
