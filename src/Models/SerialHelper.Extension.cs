@@ -29,7 +29,7 @@ static class BytesExtension
         // Byte 0 is a two's-complement exponent, so 0xFE gives -2. Bytes 1 to 3 hold a sign bit
         // and a 23-bit magnitude divided by 8388608, which is 2^23. For example, 01 40 00 00 gives
         // exp 1 and mant 0x400000 / 2^23 = 0.5, and 0.5 × 2 = 1.0.
-        exp = ((data[offset] & 0x80) >= 0x80) ? (((0xFF - data[offset] + 1) * -1)) : data[offset];
+        exp = (data[offset] & 0x80) >= 0x80 ? (0xFF - data[offset] + 1) * -1 : data[offset];
         mant = ((data[offset + 1] & 0x80) >= 0x80)
             ? (-1 * (data[offset + 3] + (data[offset + 2] << 0x08) + ((data[offset + 1] & 0x7F) << 0x10)))
             : (data[offset + 3] + (data[offset + 2] << 0x08) + (data[offset + 1] << 0x10));
@@ -63,26 +63,26 @@ static class BytesExtension
     {
         // CRC-16/MODBUS: it starts at 0xFFFF, uses the reflected polynomial 0xA001, and is
         // returned low byte first as Modbus frames place it.
-        int tmp = 0xffff;
+        int crc = 0xffff;
         for (int n = 0; n < length; n++)
         {
-            tmp = tmp ^ data[offset + n];
+            crc = crc ^ data[offset + n];
             for (int i = 0; i < 8; i++)
             {
-                int state = tmp & 1;
-                tmp = tmp >> 1;
-                tmp = tmp & 0x7fff;
-                if (state == 1)
-                    tmp = tmp ^ 0xa001;
+                int lowBit = crc & 1;
+                crc = crc >> 1;
+                crc = crc & 0x7fff;
+                if (lowBit == 1)
+                    crc = crc ^ 0xa001;
             }
         }
 
-        return new[] { (byte)tmp, (byte)(tmp >> 8) };
+        return new[] { (byte)crc, (byte)(crc >> 8) };
     }
 
     public static long ConvertToMargin(this byte[] data, int offset, int length)
     {
-        int sg = (data[offset] == 0) ? 1 : -1;
+        int sign = (data[offset] == 0) ? 1 : -1;
         var buff = data.Skip(offset + 1).Take(length - 1).ToArray();
         long ret = buff[0];
         for (int i = 1; i < buff.Length; i++)
@@ -91,7 +91,7 @@ static class BytesExtension
             ret += buff[i];
         }
 
-        return sg * ret;
+        return sign * ret;
     }
 
     public static float ConvertToSingle(this byte[] data, int offset, Endian endian = Endian.Big)
